@@ -9,7 +9,7 @@ internal class InstallRalridex
     {
         // Quiet mode hides only the success and not-found messages; missing files and exceptions
         // still show a box.
-        bool quiet = (args.Length > 0 && args[0] == "quiet");
+        bool quiet = args.Length > 0 && args[0] == "quiet";
         try
         {
             string root = Path.GetDirectoryName(typeof(InstallRalridex).Assembly.Location);
