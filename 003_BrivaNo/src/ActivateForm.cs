@@ -39,11 +39,11 @@ internal class ActivateForm : Form
 
         Button activate = new Button();
         activate.Text = "Activate"; activate.Left = 140; activate.Top = 144; activate.Width = 110;
-        activate.Click += new EventHandler(OnActivate);
+        activate.Click += OnActivate;
         Controls.Add(activate);
         Button again = new Button();
         again.Text = "Check again"; again.Left = 260; again.Top = 144; again.Width = 110;
-        again.Click += new EventHandler(OnCheckAgain);
+        again.Click += OnCheckAgain;
         Controls.Add(again);
         Button close = new Button();
         close.Text = "Close"; close.Left = 380; close.Top = 144; close.Width = 90;
