@@ -77,7 +77,7 @@ namespace BrivaNo
         }
 
         // With no stored lease, "NEED" without asking. A stored lease is checked online at most every
-        // 15 minutes unless forced; with the server out of reach, one confirmed within 7 days is "OK".
+        // 15 minutes unless forced; with the server out of reach, one confirmed within 7 days keeps its status.
         public LeaseOutcome Check(bool force)
         {
             if (!File.Exists(settings.StateFile)) return new LeaseOutcome { Status = "NEED" };
