@@ -16,13 +16,12 @@ internal class LicenseServer
         listener.Prefixes.Add(args.Length > 0 ? args[0] : "http://localhost:8731/");
         listener.Start();
         Console.WriteLine("Licence server stand-in listening on " + string.Join(" ", listener.Prefixes));
-        JavaScriptSerializer json = new JavaScriptSerializer();
+        byte[] data = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new Dictionary<string, object> {
+            { "message", "This licence server is a stand-in that refuses every activation and check." } }));
         while (true)
         {
             HttpListenerContext context = listener.GetContext();
             context.Response.StatusCode = 403;
-            byte[] data = Encoding.UTF8.GetBytes(json.Serialize(new Dictionary<string, object> {
-                { "message", "This licence server is a stand-in that refuses every activation and check." } }));
             context.Response.ContentType = "application/json";
             context.Response.OutputStream.Write(data, 0, data.Length);
             context.Response.Close();
